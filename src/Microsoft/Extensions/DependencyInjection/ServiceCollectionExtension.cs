@@ -14,6 +14,7 @@ namespace Microsoft.Extensions.DependencyInjection
 			// UsePlatformRuntime on itself, or RootServiceProvider stays null.
 			services.AddSingleton<RootServiceProviderHolder>();
 			services.AddTransient<ISavedRuntumeContextVariable, ServiceProviderContextVariable>();
+			services.AddOptions();
 		}
 
 		/// <summary>
@@ -23,6 +24,7 @@ namespace Microsoft.Extensions.DependencyInjection
 		{
 			services.AddSingleton<RootServiceProviderHolder>();
 			services.AddTransient<ISavedRuntumeContextVariable, ServiceProviderContextVariable>();
+			services.AddOptions();
 		}
 
 		[Obsolete("Use UsePlatformRuntime")]
