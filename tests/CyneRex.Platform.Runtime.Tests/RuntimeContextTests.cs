@@ -155,6 +155,10 @@ namespace CyneRex.Platform.Runtime.Tests
 					RuntimeContext.Current = other;
 					using (saved.CreateScope())
 					{
+						// Nested on the same saved context, each scope puts back its own.
+						using (saved.CreateScope())
+						{
+						}
 						seen = RuntimeContext.Current;
 					}
 					after = RuntimeContext.Current;

@@ -12,7 +12,17 @@ namespace CyneRex.Platform.Runtime.ContextVariables.Impl
 		private IServiceProvider sp = RuntimeContext.Current.ServiceProvider;
 		private CancellationToken cancellationToken = RuntimeContext.Current.CancellationToken;
 
-		RuntimeContext _prev;
+		/// <summary>
+		/// The contexts to put back, innermost first, kept per async flow: one instance serves every
+		/// scope of its saved context, on any thread and nested.
+		/// </summary>
+		AsyncLocal<PreviousContext> _prev = new AsyncLocal<PreviousContext>();
+
+		class PreviousContext
+		{
+			public RuntimeContext Context;
+			public PreviousContext Next;
+		}
 
 		/// <summary>
 		/// Negative so it restores before variables using the default order 0 or above.
@@ -21,12 +31,13 @@ namespace CyneRex.Platform.Runtime.ContextVariables.Impl
 
 		public void Dispose()
 		{
-			RuntimeContext.Current = _prev;
+			RuntimeContext.Current = _prev.Value.Context;
+			_prev.Value = _prev.Value.Next;
 		}
 
 		public void Restore()
 		{
-			_prev = RuntimeContext.Current;
+			_prev.Value = new PreviousContext { Context = RuntimeContext.Current, Next = _prev.Value };
 			// Principal is not preserved, it is left null.
 			RuntimeContext.Current = new RuntimeContext { ServiceProvider = sp, CancellationToken = cancellationToken };
 		}
