@@ -167,6 +167,9 @@ namespace CyneRex.Platform.Runtime.Tests
 				Assert.Equal(source.Token, seen.CancellationToken);
 				Assert.Same(other, after);
 			}
+			// The root holds no saved variables, so disposing it leaves the ambient context alone.
+			root.Dispose();
+			Assert.Null(RuntimeContext.Current);
 		}
 
 		[Fact]
